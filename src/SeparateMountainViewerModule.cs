@@ -77,7 +77,7 @@ public class SeparateMountainViewerModule : EverestModule {
         orig(self, next);
     }
 
-    private static ILHook mtnRendererOrigRender;
+    private static ILHook mtnRendererOrigUpdate;
 
     public override void Load() {
         //make the option to activate freecam and be stored outside overworld
@@ -86,7 +86,7 @@ public class SeparateMountainViewerModule : EverestModule {
         On.Celeste.OuiMainMenu.Enter += disableFreecam;
 
         IL.Celeste.MountainRenderer.Update += setFreecam;
-        mtnRendererOrigRender = new ILHook(
+        mtnRendererOrigUpdate = new ILHook(
             typeof(MountainRenderer).GetMethod("orig_Update", BindingFlags.Public | BindingFlags.Instance, new[] { typeof(Scene) }), setFreecam2);
     }
 
@@ -95,6 +95,6 @@ public class SeparateMountainViewerModule : EverestModule {
         On.Celeste.OuiMainMenu.Enter -= disableFreecam;
 
         IL.Celeste.MountainRenderer.Update -= setFreecam;
-        mtnRendererOrigRender?.Dispose();
+        mtnRendererOrigUpdate?.Dispose();
     }
 }
