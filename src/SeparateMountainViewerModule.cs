@@ -64,7 +64,7 @@ public class SeparateMountainViewerModule : EverestModule {
         return orig && canFreecam;
     }
 
-    private static void setFreecam2(ILContext ctx) {
+    private static void blockFreecamKey(ILContext ctx) {
         ILCursor cursor = new(ctx);
         // The value on the stack just after the ToggleMountainFreeCam setting is read is popped
         // and replaced with 0, so that setting cannot turn on free camera by itself.
@@ -87,7 +87,7 @@ public class SeparateMountainViewerModule : EverestModule {
 
         IL.Celeste.MountainRenderer.Update += setFreecam;
         mtnRendererOrigUpdate = new ILHook(
-            typeof(MountainRenderer).GetMethod("orig_Update", BindingFlags.Public | BindingFlags.Instance, new[] { typeof(Scene) }), setFreecam2);
+            typeof(MountainRenderer).GetMethod("orig_Update", BindingFlags.Public | BindingFlags.Instance, new[] { typeof(Scene) }), blockFreecamKey);
     }
 
     public override void Unload() {
